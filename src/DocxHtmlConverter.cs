@@ -366,8 +366,10 @@ namespace WordTilRenHtmlWinForms
             foreach (XElement note in doc.Root.Elements())
             {
                 string id = Val(note, "id");
-                // Note ids beginning with "-" are skipped and so get no entry in the notes list.
-                if (!string.IsNullOrEmpty(id) && !id.StartsWith("-"))
+                string type = Val(note, "type");
+                // Word's separator notes (ids beginning with "-", or a separator type such as the
+                // continuation separator with id 0) get no entry in the notes list.
+                if (!string.IsNullOrEmpty(id) && !id.StartsWith("-") && type != "separator" && type != "continuationSeparator" && type != "continuationNotice")
                 {
                     target[id] = note;
                 }
@@ -676,7 +678,7 @@ namespace WordTilRenHtmlWinForms
                 {
                     sb.Append(ConvertRun(child));
                 }
-                else if (child.Name.LocalName == "ins" || child.Name.LocalName == "smartTag" || child.Name.LocalName == "sdt")
+                else if (child.Name.LocalName == "ins" || child.Name.LocalName == "smartTag" || child.Name.LocalName == "sdt" || child.Name.LocalName == "sdtContent")
                 {
                     sb.Append(ConvertRuns(child));
                 }
