@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Xunit;
 using static WordTilRenHtmlWinForms.Tests.Docx;
 
@@ -211,16 +210,8 @@ namespace WordTilRenHtmlWinForms.Tests
         [Fact]
         public void MissingDocumentPartIsReported()
         {
-            string path = Build(null, "word/styles.xml", Part("styles", ""));
-            try
-            {
-                InvalidOperationException error = Assert.Throws<InvalidOperationException>(() => new DocxHtmlConverter(path).Convert());
-                Assert.Equal("Fant ikke word/document.xml. Er dette en gyldig .docx-fil?", error.Message);
-            }
-            finally
-            {
-                File.Delete(path);
-            }
+            InvalidOperationException error = Assert.Throws<InvalidOperationException>(() => Convert(null, "word/styles.xml", Part("styles", "")));
+            Assert.Equal("Fant ikke word/document.xml. Er dette en gyldig .docx-fil?", error.Message);
         }
     }
 }

@@ -20,6 +20,12 @@ namespace WordTilRenHtmlWinForms.Tests
         {
             MainForm form = new MainForm();
             form.Show();
+            ConvertInto(form, body, parts);
+            return form;
+        }
+
+        private static void ConvertInto(MainForm form, string body, params string[] parts)
+        {
             string path = Build(body, parts);
             try
             {
@@ -29,7 +35,6 @@ namespace WordTilRenHtmlWinForms.Tests
             {
                 File.Delete(path);
             }
-            return form;
         }
 
         [Fact]
@@ -92,9 +97,7 @@ namespace WordTilRenHtmlWinForms.Tests
             using (MainForm form = OpenWith(ImageWithoutAlt, "word/_rels/document.xml.rels", Rels("<Relationship Id=\"rId1\" Target=\"media/a.png\"/>"), "word/media/a.png", "x"))
             {
                 Assert.Equal(new object[] { "Et bilde mangler alternativ tekst i Word-filen." }, form.messageList.Items.Cast<object>());
-                string path = Build(Paragraph("Ren"));
-                form.ConvertFile(path);
-                File.Delete(path);
+                ConvertInto(form, Paragraph("Ren"));
                 Assert.Empty(form.messageList.Items);
             }
         }
@@ -117,9 +120,7 @@ namespace WordTilRenHtmlWinForms.Tests
                 {
                     File.Delete(bad);
                 }
-                string good = Build(Paragraph("Etterpå"));
-                form.ConvertFile(good);
-                File.Delete(good);
+                ConvertInto(form, Paragraph("Etterpå"));
                 Assert.Contains("<p>Etterpå</p>", form.htmlBox.Text);
             }
         }
