@@ -207,12 +207,13 @@ namespace WordTilRenHtmlWinForms
         private string ParseHeadOptions(string headHtml, string baseFolder)
         {
             // Option comments must start a line, because of Multiline and ^. Each matched comment
-            // is removed from the head and its value stored. For example, <!-- WordTilRenHTML:
-            // main-id = "innhold" --> sets MainId to innhold. Names are matched
+            // is removed from the head with its line ending, but not the next line's indent, so an
+            // indented option right below still starts a line. Its value is stored. For example,
+            // <!-- WordTilRenHTML: main-id = "innhold" --> sets MainId to innhold. Names are matched
             // case-insensitively. Unknown names are reported but still removed.
             return Regex.Replace(
                 headHtml,
-                @"^\s*<!--\s*WordTilRenHTML\s*:\s*([a-zA-Z0-9_-]+)\s*=\s*(.*?)\s*-->\s*\r?\n?",
+                @"^\s*<!--\s*WordTilRenHTML\s*:\s*([a-zA-Z0-9_-]+)\s*=\s*(.*?)\s*-->(?:[ \t]*\r?\n)*",
                 match =>
                 {
                     string name = match.Groups[1].Value.Trim().ToLowerInvariant();
@@ -408,12 +409,13 @@ namespace WordTilRenHtmlWinForms
                     int levelNumber;
                     if (!string.IsNullOrEmpty(pStyle) && int.TryParse(normalizedIlvl, out levelNumber))
                     {
-                        // Maps a paragraph style linked to a list level. This entry is keyed by
-                        // the abstractNum id, not by a num id.
-                        numberingStyles[pStyle] = new ListItem(abstractId, levelNumber, tag);
+                        // Maps a paragraph style linked to a list level. The list id is the
+                        // abstractNum id with a prefix, so it never meets a num id of another list.
+                        numberingStyles[pStyle] = new ListItem("abstractNum-" + abstractId, levelNumber, tag);
                     }
                 }
                 abstractNums[abstractId] = levels;
+                numbering["abstractNum-" + abstractId] = levels;
             }
 
             foreach (XElement num in doc.Root.Elements(W + "num"))
@@ -579,12 +581,12 @@ namespace WordTilRenHtmlWinForms
             if (semanticStyle.Contains("listbullet") || semanticStyle.Contains("list bullet") || semanticStyle.Contains("punktliste"))
             {
                 // For name-matched styles the style id stands in as the list id. The level comes
-                // from a trailing number, so "List Bullet 2" gives level 1.
-                return new ListItem(styleId, StyleListLevel(semanticStyle), "ul");
+                // from a trailing number in the style id, so "ListBullet2" gives level 1.
+                return new ListItem(styleId, StyleListLevel(styleId), "ul");
             }
             if (semanticStyle.Contains("listnumber") || semanticStyle.Contains("list number") || semanticStyle.Contains("nummer"))
             {
-                return new ListItem(styleId, StyleListLevel(semanticStyle), "ol");
+                return new ListItem(styleId, StyleListLevel(styleId), "ol");
             }
             return null;
         }
@@ -703,6 +705,14 @@ namespace WordTilRenHtmlWinForms
                 href = "#" + BookmarkTarget(anchor);
             }
 
+            // A script URL such as javascript: would run in the published page, so it counts as no
+            // target. Browsers skip leading spaces and control characters and drop tabs and line
+            // breaks, so those are removed before the scheme is checked.
+            if (Regex.IsMatch(Regex.Replace(href, @"^[\x00-\x20]+|[\t\r\n]", ""), "^(?:javascript|vbscript|data):", RegexOptions.IgnoreCase))
+            {
+                href = "";
+            }
+
             // A link with no resolvable target keeps its text but loses the <a>.
             return href.Length == 0 ? content : "<a href=\"" + EscapeAttr(href) + "\">" + content + "</a>";
         }
@@ -793,13 +803,13 @@ namespace WordTilRenHtmlWinForms
                 return content;
             }
 
-            // Presence of the element alone triggers each wrapper, whatever its val. Nesting runs
+            // Each element triggers its wrapper unless its val turns it off (see IsOn). Nesting runs
             // from <strong> innermost to <u> outermost.
-            if (rPr.Element(W + "b") != null)
+            if (IsOn(rPr.Element(W + "b")))
             {
                 content = "<strong>" + content + "</strong>";
             }
-            if (rPr.Element(W + "i") != null)
+            if (IsOn(rPr.Element(W + "i")))
             {
                 content = "<em>" + content + "</em>";
             }
@@ -812,15 +822,23 @@ namespace WordTilRenHtmlWinForms
             {
                 content = "<sub>" + content + "</sub>";
             }
-            if (rPr.Element(W + "strike") != null || rPr.Element(W + "dstrike") != null)
+            if (IsOn(rPr.Element(W + "strike")) || IsOn(rPr.Element(W + "dstrike")))
             {
                 content = "<s>" + content + "</s>";
             }
-            if (rPr.Element(W + "u") != null)
+            if (IsOn(rPr.Element(W + "u")))
             {
                 content = "<u>" + content + "</u>";
             }
             return content;
+        }
+
+        private static bool IsOn(XElement property)
+        {
+            // A run property is on when present, unless its val switches it off, such as
+            // <w:b w:val="0"/> or <w:u w:val="none"/>.
+            string val = Val(property, "val");
+            return property != null && val != "0" && val != "false" && val != "off" && val != "none";
         }
 
         private string ConvertImage(XElement element)

@@ -55,12 +55,13 @@ namespace WordTilRenHtmlWinForms.Tests
                 "<w:r><w:rPr><w:vertAlign w:val=\"superscript\"/></w:rPr><w:t>2</w:t></w:r>" +
                 "<w:r><w:rPr><w:vertAlign w:val=\"subscript\"/></w:rPr><w:t>x</w:t></w:r>" +
                 "<w:r><w:rPr><w:b/><w:i/></w:rPr><w:t>begge</w:t></w:r>" +
+                "<w:r><w:rPr><w:b w:val=\"0\"/><w:i w:val=\"false\"/><w:u w:val=\"none\"/></w:rPr><w:t>av</w:t></w:r>" +
                 "<w:r><w:t>a</w:t><w:br/><w:t>b</w:t><w:tab/><w:t>c &lt;d&gt; &amp; \"e\"</w:t></w:r></w:p>";
 
             ConversionResult result = Convert(body);
 
             Assert.Contains("<p><strong>fet</strong><em>kursiv</em><u>under</u><s>streket</s><sup>2</sup><sub>x</sub>" +
-                "<em><strong>begge</strong></em>a<br>b c &lt;d&gt; &amp; \"e\"</p>", result.MainContent);
+                "<em><strong>begge</strong></em>ava<br>b c &lt;d&gt; &amp; \"e\"</p>", result.MainContent);
         }
 
         [Fact]
@@ -93,7 +94,7 @@ namespace WordTilRenHtmlWinForms.Tests
         {
             string numbering = Part("numbering",
                 "<w:abstractNum w:abstractNumId=\"0\"><w:lvl w:ilvl=\"0\"><w:numFmt w:val=\"decimal\"/><w:pStyle w:val=\"Trinn\"/></w:lvl></w:abstractNum>" +
-                "<w:abstractNum w:abstractNumId=\"1\"><w:lvl w:ilvl=\"0\"><w:numFmt w:val=\"bullet\"/></w:lvl></w:abstractNum>" +
+                "<w:abstractNum w:abstractNumId=\"1\"><w:lvl w:ilvl=\"0\"><w:numFmt w:val=\"bullet\"/><w:pStyle w:val=\"Prikk\"/></w:lvl></w:abstractNum>" +
                 "<w:num w:numId=\"1\"><w:abstractNumId w:val=\"0\"/></w:num><w:num w:numId=\"2\"><w:abstractNumId w:val=\"1\"/></w:num>");
             string styles = Part("styles",
                 "<w:style w:styleId=\"Punkter\"><w:pPr><w:numPr><w:numId w:val=\"2\"/></w:numPr></w:pPr></w:style>" +
@@ -101,12 +102,13 @@ namespace WordTilRenHtmlWinForms.Tests
             string body = StyledParagraph("Trinn", "<w:r><w:t>t</w:t></w:r>") + "<w:p/>" +
                 StyledParagraph("MerPunkter", "<w:r><w:t>p</w:t></w:r>") +
                 StyledParagraph("ListBullet2", "<w:r><w:t>n</w:t></w:r>") +
-                StyledParagraph("ListNumber", "<w:r/>");
+                StyledParagraph("ListNumber", "<w:r/>") +
+                StyledParagraph("Prikk", "<w:r><w:t>k</w:t></w:r>");
 
             ConversionResult result = Convert(body, "word/numbering.xml", numbering, "word/styles.xml", styles);
 
             Assert.Contains(Lines("<ol>", "<li>t</li>", "</ol>", "<ul>", "<li>p</li>", "</ul>", "<ul>", "<ul>", "<li>n</li>", "</ul>", "</ul>",
-                "<ol>", "<li>&nbsp;</li>", "</ol>", "</main>"), result.MainContent);
+                "<ol>", "<li>&nbsp;</li>", "</ol>", "<ul>", "<li>k</li>", "</ul>", "</main>"), result.MainContent);
         }
 
         [Fact]
@@ -128,7 +130,8 @@ namespace WordTilRenHtmlWinForms.Tests
         [Fact]
         public void LinksPointAtRelationshipsAndUniqueBookmarkSlugs()
         {
-            string rels = Rels("<Relationship Id=\"rId1\" Type=\"hyperlink\" Target=\"https://eksempel.example/?a=1&amp;b=&quot;2&quot;\" TargetMode=\"External\"/>");
+            string rels = Rels("<Relationship Id=\"rId1\" Type=\"hyperlink\" Target=\"https://eksempel.example/?a=1&amp;b=&quot;2&quot;\" TargetMode=\"External\"/>" +
+                "<Relationship Id=\"rId2\" Type=\"hyperlink\" Target=\"javascript:visMeny()\" TargetMode=\"External\"/>");
             string body =
                 "<w:p><w:bookmarkStart w:id=\"1\" w:name=\"Intro\"/><w:r><w:t>En</w:t></w:r></w:p>" +
                 "<w:p><w:bookmarkStart w:id=\"2\" w:name=\"intro\"/><w:r><w:t>To</w:t></w:r></w:p>" +
@@ -138,13 +141,13 @@ namespace WordTilRenHtmlWinForms.Tests
                 "<w:hyperlink w:anchor=\"Ukjent merke\"><w:r><w:t>ukjent</w:t></w:r></w:hyperlink>" +
                 "<w:fldSimple w:instr=\" HYPERLINK \\l &quot;Intro&quot; \"><w:r><w:t>felt</w:t></w:r></w:fldSimple>" +
                 "<w:fldSimple w:instr=\" REF intro \\h \"><w:r><w:t>ref</w:t></w:r></w:fldSimple>" +
-                "<w:hyperlink><w:r><w:t>uten</w:t></w:r></w:hyperlink></w:p>";
+                "<w:hyperlink><w:r><w:t>uten</w:t></w:r></w:hyperlink><w:hyperlink r:id=\"rId2\"><w:r><w:t>skript</w:t></w:r></w:hyperlink></w:p>";
 
             ConversionResult result = Convert(body, "word/_rels/document.xml.rels", rels);
 
             Assert.Contains(Lines("<p id=\"intro\">En</p>", "<p id=\"intro-2\">To</p>", "<p id=\"ml-og-plan\">Tre</p>",
                 "<p><a href=\"https://eksempel.example/?a=1&amp;b=&quot;2&quot;\">ekstern</a><a href=\"#intro-2\">intern</a>" +
-                "<a href=\"#ukjent-merke\">ukjent</a><a href=\"#intro\">felt</a><a href=\"#intro-2\">ref</a>uten</p>"), result.MainContent);
+                "<a href=\"#ukjent-merke\">ukjent</a><a href=\"#intro\">felt</a><a href=\"#intro-2\">ref</a>utenskript</p>"), result.MainContent);
         }
 
         [Fact]

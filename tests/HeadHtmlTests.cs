@@ -18,8 +18,8 @@ namespace WordTilRenHtmlWinForms.Tests
                 File.WriteAllText(written[0], Lines("<!DOCTYPE html>", "<html lang=\"nb\">", "<head>",
                     "<!-- WordTilRenHTML: main-id = \"innhold\" -->",
                     "<!-- WordTilRenHTML: First-H1-Attributes = class=\"tittel\" -->",
-                    "<!-- WordTilRenHTML: after-first-paragraph-file = 'etter.html' -->",
-                    "<!-- WordTilRenHTML: before-body-close-file = slutt.html -->",
+                    "  <!-- WordTilRenHTML: after-first-paragraph-file = 'etter.html' -->",
+                    "  <!-- WordTilRenHTML: before-body-close-file = slutt.html -->",
                     "<!-- WordTilRenHTML: ukjent = 1 -->",
                     "<title>Side</title>", "</head>", ""));
                 File.WriteAllText(written[1], "<aside>Reklame</aside>\n\n");
