@@ -395,6 +395,9 @@ namespace WordTilRenHtmlWinForms
                 }
 
                 Dictionary<string, string> levels = new Dictionary<string, string>();
+                // The list id of styles linked to this abstractNum. The prefix keeps it apart from
+                // the num ids of other lists in numbering.
+                string listId = "abstractNum-" + abstractId;
                 foreach (XElement lvl in an.Elements(W + "lvl"))
                 {
                     string ilvl = Val(lvl, "ilvl");
@@ -409,13 +412,12 @@ namespace WordTilRenHtmlWinForms
                     int levelNumber;
                     if (!string.IsNullOrEmpty(pStyle) && int.TryParse(normalizedIlvl, out levelNumber))
                     {
-                        // Maps a paragraph style linked to a list level. The list id is the
-                        // abstractNum id with a prefix, so it never meets a num id of another list.
-                        numberingStyles[pStyle] = new ListItem("abstractNum-" + abstractId, levelNumber, tag);
+                        // Maps a paragraph style linked to a list level.
+                        numberingStyles[pStyle] = new ListItem(listId, levelNumber, tag);
                     }
                 }
                 abstractNums[abstractId] = levels;
-                numbering["abstractNum-" + abstractId] = levels;
+                numbering[listId] = levels;
             }
 
             foreach (XElement num in doc.Root.Elements(W + "num"))
