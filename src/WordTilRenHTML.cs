@@ -1,11 +1,9 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using System.Xml.Xsl;
 using System.Collections.Generic;
 
 namespace WordTilRenHtmlWinForms {
