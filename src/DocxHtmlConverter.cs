@@ -974,11 +974,11 @@ namespace WordTilRenHtmlWinForms
 
         private static string TableCellSpanAttribute(XElement cell)
         {
-            XElement tablePr = cell.Element(W + "tcPr") == null ? null : cell.Element(W + "tcPr").Element(W + "gridSpan");
+            XElement gridSpan = cell.Element(W + "tcPr") == null ? null : cell.Element(W + "tcPr").Element(W + "gridSpan");
             int span;
             // Only spans greater than 1 produce colspan. Missing or non-numeric values give no
             // attribute.
-            return tablePr != null && int.TryParse(Val(tablePr, "val"), out span) && span > 1 ? " colspan=\"" + span + "\"" : "";
+            return gridSpan != null && int.TryParse(Val(gridSpan, "val"), out span) && span > 1 ? " colspan=\"" + span + "\"" : "";
         }
 
         private IEnumerable<string> ConvertNotesSection()
